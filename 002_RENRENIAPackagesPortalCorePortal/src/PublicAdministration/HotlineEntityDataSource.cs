@@ -38,6 +38,11 @@ namespace RENRENIA.Packages.PortalCore.PortalUserManagementLibrary.PublicAdminis
             this.connstr = connstr;
         }
 
+        public override string getConnectionString()
+        {
+            return connstr;
+        }
+
         /// <summary>
         /// Null args returns every row through a raw SELECT; otherwise the entity chooses a list
         /// procedure. An unknown entity with args returns null, not an empty list.
@@ -175,7 +180,7 @@ namespace RENRENIA.Packages.PortalCore.PortalUserManagementLibrary.PublicAdminis
             using (SqlConnection cn = new SqlConnection(connstr))
             {
                 cn.Open();
-                return SqlHelper.selectInt(cn, 0, string.Format("SELECT value FROM Number_Configs where name=N'{0}'", (id ?? "").Replace("'", "''")));
+                return SQLUtils.selectInt(cn, 0, string.Format("SELECT value FROM Number_Configs where name=N'{0}'", (id ?? "").Replace("'", "''")));
             }
         }
         public abstract SqlStore setupStoreFilterDepartmentByUser(SqlConnection cn, object[] args);
