@@ -21,6 +21,25 @@ namespace Cutils
         }
 
         /// <summary>
+        /// Brackets a table name, doubling any ']' inside it.
+        /// </summary>
+        internal static string quoteName(string name)
+        {
+            return "[" + (name ?? "").Replace("]", "]]") + "]";
+        }
+
+        /// <summary>
+        /// Fills a DataTable from the command's first result set.
+        /// </summary>
+        internal static DataTable fillTable(SqlCommand cmd)
+        {
+            open(cmd.Connection);
+            DataTable dt = new DataTable();
+            new SqlDataAdapter(cmd).Fill(dt);
+            return dt;
+        }
+
+        /// <summary>
         /// The first column of the first row as int, or defaultValue when there is no row or the
         /// value is NULL.
         /// </summary>
@@ -50,7 +69,7 @@ namespace Cutils
 
         public static int countRecords(SqlConnection cn, string tableName)
         {
-            return selectInt(cn, 0, "SELECT count(*) FROM [" + (tableName ?? "").Replace("]", "]]") + "]");
+            return selectInt(cn, 0, "SELECT count(*) FROM " + quoteName(tableName));
         }
 
         /// <summary>
@@ -63,9 +82,7 @@ namespace Cutils
 
         public static DataTable selectTable(SqlConnection cn, string sql)
         {
-            DataTable dt = new DataTable();
-            new SqlDataAdapter(new SqlCommand(sql, open(cn))).Fill(dt);
-            return dt;
+            return fillTable(new SqlCommand(sql, cn));
         }
 
         /// <summary>

@@ -35,10 +35,7 @@ namespace NORVOVAN.DRARINO.RENRENIA.WSDevKit
         /// </summary>
         public DataTable getTable()
         {
-            SQLUtils.open(cmd.Connection);
-            DataTable dt = new DataTable();
-            new SqlDataAdapter(cmd).Fill(dt);
-            return dt;
+            return SQLUtils.fillTable(cmd);
         }
 
         /// <summary>

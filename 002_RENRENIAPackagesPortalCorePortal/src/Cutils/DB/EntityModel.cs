@@ -21,7 +21,7 @@ namespace Cutils.DB
         /// </summary>
         public static EntityModel load(SqlConnection cn, string tableName)
         {
-            DataTable dt = SQLUtils.selectTable(cn, "SELECT * FROM [" + (tableName ?? "").Replace("]", "]]") + "] WHERE 1=0");
+            DataTable dt = SQLUtils.selectTable(cn, "SELECT * FROM " + SQLUtils.quoteName(tableName) + " WHERE 1=0");
             EntityModel em = new EntityModel();
             em.Name = tableName;
             foreach (DataColumn dc in dt.Columns)
