@@ -27,24 +27,14 @@ namespace RENRENIA.Packages.PortalCore.Example
             return base.setupStoreGetListUsers(cn, args).addParam("@DepartmentID", args[1]);
         }
 
-        protected override SqlStore setupStoreGetListCategories(SqlConnection cn, object[] args)
-        {
-            return base.setupStoreGetListCategories(cn, args).addParam("@DepartmentID", args[0]);
-        }
-
-        protected override SqlStore setupStoreGetListDepartments(SqlConnection cn, object[] args)
-        {
-            return base.setupStoreGetListDepartments(cn, args).addParam("@Level", args[0]);
-        }
-
         public override SqlStore setupStoreGetListCategoryByDepartment(SqlConnection cn, object[] args)
         {
-            return setupStoreGetListCategories(cn, args);
+            return SqlStore.init(cn, "Categories_FilterByDepartment").addParam("@DepartmentID", args[0]);
         }
 
         public override SqlStore setupStoreFilterDepartmentByLevel(SqlConnection cn, object[] args)
         {
-            return setupStoreGetListDepartments(cn, args);
+            return SqlStore.init(cn, "Departments_FilterByLevel").addParam("@Level", args[0]);
         }
 
         public override SqlStore setupStoreFilterDepartmentByUser(SqlConnection cn, object[] args)

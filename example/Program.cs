@@ -51,7 +51,7 @@ namespace RENRENIA.Packages.PortalCore.Example
             show("getEntityList REQUESTS, args", hotline.getEntityList(ds.ENT_REQUESTS, new object[0]));
             show("getEntityList UNKNOWN, args", hotline.getEntityList("UNKNOWN", new object[] { 1 }));
             show("getListUsers byDept 2", ds.getListUsers(new object[] { HotlineEntityDataSource.FILTER_BY_DEPARTMENT, 2 }));
-            show("getListDepartments level 2", ds.getListDepartments(new object[] { 2 }));
+            show("getListDepartments", ds.getListDepartments(new object[0]));
             show("filter DEPARTMENTS byLevel 1", hotline.filter(ds.ENT_DEPARTMENTS, HotlineEntityDataSource.FILTER_BY_LEVEL, new object[] { 1 }));
             show("filter DEPARTMENTS byUser 3", hotline.filter(ds.ENT_DEPARTMENTS, HotlineEntityDataSource.FILTER_BY_USER, new object[] { 3 }));
             show("filter CATEGORIES 2", hotline.filter(ds.ENT_CATEGORIES, HotlineEntityDataSource.FILTER_BY_DEPARTMENT, new object[] { 2 }));

@@ -7,7 +7,10 @@ CREATE TABLE REQUESTS (ID int NOT NULL PRIMARY KEY, CategoryID int, Content nvar
 CREATE TABLE Number_Configs (name nvarchar(50) NOT NULL PRIMARY KEY, value int);
 CREATE TABLE PREF_HOTLINE (name nvarchar(50) NOT NULL PRIMARY KEY, value nvarchar(200));
 GO
-CREATE PROCEDURE Departments_GetList @Level int AS
+CREATE PROCEDURE Departments_GetList AS
+SELECT * FROM DEPARTMENTS ORDER BY ID
+GO
+CREATE PROCEDURE Departments_FilterByLevel @Level int AS
 SELECT * FROM DEPARTMENTS WHERE Level = @Level ORDER BY ID
 GO
 CREATE PROCEDURE Departments_FilterByUser @UserID int AS
@@ -19,7 +22,10 @@ GO
 CREATE PROCEDURE Users_GetList @DepartmentID int AS
 SELECT * FROM USERS WHERE DepartmentID = @DepartmentID ORDER BY ID
 GO
-CREATE PROCEDURE Categories_GetList @DepartmentID int AS
+CREATE PROCEDURE Categories_GetList AS
+SELECT * FROM CATEGORIES ORDER BY ID
+GO
+CREATE PROCEDURE Categories_FilterByDepartment @DepartmentID int AS
 SELECT * FROM CATEGORIES WHERE DepartmentID = @DepartmentID ORDER BY ID
 GO
 CREATE PROCEDURE Categories_Add @DepartmentID int, @Name nvarchar(100) AS

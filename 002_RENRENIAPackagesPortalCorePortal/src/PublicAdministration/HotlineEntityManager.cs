@@ -49,7 +49,7 @@ namespace RENRENIA.Packages.PortalCore.PortalUserManagementLibrary.PublicAdminis
 
         public List<Dictionary<string, object>> listCategoryByDepartment(int departmentID)
         {
-            return HotlineDS.getEntityList(HotlineDS.ENT_CATEGORIES, new object[] { departmentID });
+            return HotlineDS.filter(HotlineDS.ENT_CATEGORIES, HotlineEntityDataSource.FILTER_BY_DEPARTMENT, new object[] { departmentID });
         }
 
         public int addCategory(int departmentID, string categoryName)
@@ -71,7 +71,7 @@ namespace RENRENIA.Packages.PortalCore.PortalUserManagementLibrary.PublicAdminis
 
        public List<Dictionary<string, object>> listDepartmentByLevel(int levelNumber)
         {
-            return HotlineDS.getEntityList(HotlineDS.ENT_DEPARTMENTS, new object[] { levelNumber });
+            return HotlineDS.filter(HotlineDS.ENT_DEPARTMENTS, HotlineEntityDataSource.FILTER_BY_LEVEL, new object[] { levelNumber });
         }
 
        public bool updateRequestStatus(string requestID, string statusCode)
