@@ -116,7 +116,7 @@ namespace RENRENIA.Tests
         public void getEntityListReturnsAllRowsOrTheListProcedureRows()
         {
             Assert.Equal(new[] { 1, 2, 3 }, ids(hotline.getEntityList(ds.ENT_DEPARTMENTS)));
-            Assert.Equal(new[] { 3 }, ids(hotline.getEntityList(ds.ENT_USERS, new object[] { HotlineEntityDataSource.FILTER_BY_DEPARTMENT, 3 })));
+            Assert.Equal(new[] { 1, 2 }, ids(hotline.getEntityList(ds.ENT_CATEGORIES, new object[0])));
             Assert.Equal(new[] { 2 }, ids(ds.getListUsers(new object[] { HotlineEntityDataSource.FILTER_BY_DEPARTMENT, 2 })));
             Assert.Equal(new[] { 1, 2, 3 }, ids(ds.getListDepartments(new object[0])));
         }
