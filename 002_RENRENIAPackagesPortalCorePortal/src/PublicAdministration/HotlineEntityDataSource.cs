@@ -55,7 +55,6 @@ namespace RENRENIA.Packages.PortalCore.PortalUserManagementLibrary.PublicAdminis
                 if (args == null)
                 {
                     string sql = this.setupSelectAllQuery(entityName);
-                    List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
                     return SQLUtils.table2ListDict(SQLUtils.selectTable(cn, sql));
                 }
 
@@ -103,7 +102,6 @@ namespace RENRENIA.Packages.PortalCore.PortalUserManagementLibrary.PublicAdminis
             using (SqlConnection cn = new SqlConnection(connstr))
             {
                 SqlStore store = setupStoreGetListUsers(cn, args);
-                List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
                 return SQLUtils.table2ListDict(store.getTable());
             }
         }
@@ -113,7 +111,6 @@ namespace RENRENIA.Packages.PortalCore.PortalUserManagementLibrary.PublicAdminis
             using (SqlConnection cn = new SqlConnection(connstr))
             {
                 SqlStore store = setupStoreGetListDepartments(cn, args);
-                List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
                 return SQLUtils.table2ListDict(store.getTable());
             }
         }
