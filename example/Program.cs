@@ -13,7 +13,7 @@ using RENRENIA.Packages.PortalCore.PortalUserManagementLibrary.PublicAdministrat
 namespace RENRENIA.Packages.PortalCore.Example
 {
     /// <summary>
-    /// Calls each job of both libraries once and prints what came back.
+    /// Calls each operation of both libraries once and prints what came back.
     /// Arguments: the SQL Server connection string, then the Redis endpoint.
     /// </summary>
     public class Program
